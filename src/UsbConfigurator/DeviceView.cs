@@ -1,0 +1,614 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.Drawing;
+using System.ComponentModel;
+using UsbHid;
+using UsbHid.Atmel;
+
+namespace UsbConfigurator
+{
+	/// <summary>
+	/// Builds the device tree and the editable parameter grid from the responses read off one
+	/// device, and enforces range and access checks on edits.
+	/// </summary>
+	class DeviceView
+	{
+		private TreeView treeView;
+		private DataGridView gridView;
+		private EditListBox listBox1;
+		private UsbHid.MCUConfig config;
+		private int errorCount;
+		private TreeNode deviceNode;
+		MCUParameterUserLevel userLevel;
+        List<UsbHid.MCUParameter> parameterList = new List<UsbHid.MCUParameter>();
+		USBIBForm form;
+
+		public DeviceView(USBIBForm myForm)
+		{
+            try
+            {
+                form = myForm;
+                // The form must contain controls with these names; a missing one makes Find return
+                // an empty array and the constructor throws "Invalid controls".
+                treeView = (TreeView)form.Controls.Find("deviceTreeView", true)[0];
+                gridView = (DataGridView)form.Controls.Find("deviceGridView", true)[0];
+                listBox1 = new EditListBox(form, gridView);
+
+                gridView.CellBeginEdit += new DataGridViewCellCancelEventHandler(dataGridView1_CellBeginEdit);
+                gridView.CellDoubleClick += new DataGridViewCellEventHandler(dataGridView1_CellDoubleClick);
+                gridView.CellFormatting += new DataGridViewCellFormattingEventHandler(dataGridView1_CellFormatting);
+                gridView.CellValidating += new DataGridViewCellValidatingEventHandler(dataGridView1_CellValidating);
+                gridView.CellClick += new DataGridViewCellEventHandler(dataGridView1_CellClick);
+                gridView.EditingControlShowing += new DataGridViewEditingControlShowingEventHandler(dataGridView1_EditingControlShowing);
+                gridView.KeyDown += new KeyEventHandler(dataGridView1_KeyDown);
+                gridView.DataBindingComplete += new DataGridViewBindingCompleteEventHandler(dataGridView1_DataBindingComplete);
+                gridView.Resize += new EventHandler(dataGridView1_Resize);
+                gridView.SelectionChanged += new EventHandler(dataGridView1_SelectionChanged);
+            }
+            catch
+            {
+                throw new Exception("Invalid controls");
+            }
+		}
+
+		public MCUConfig Configuration
+		{
+			get { return config; }
+		}
+		public MCUParameterUserLevel UserLevel
+		{
+			get { return userLevel; }
+			set { userLevel = value; }
+		}
+		public int ErrorCount
+		{
+			get { return errorCount; }
+		}
+
+		/// <summary>
+		/// Clears all state for a new device; config is replaced, so references held to the old
+		/// MCUConfig stop tracking this view.
+		/// </summary>
+		public void Reset()
+		{
+			gridView.DataSource = null;
+			treeView.Nodes.Clear();
+			parameterList.Clear();
+			errorCount = 0;
+			config = new MCUConfig();
+		}
+
+		public List<MCUParameter> ParameterList
+		{
+			get { return parameterList; }
+		}
+
+		public void AddDevice(DeviceResponse device)
+		{
+			Reset();
+			config.Device.Name = device.Device;
+			config.Device.SoftwareVersion = device.SoftwareVersion;
+			config.Device.HardwareVersion = device.HardwareVersion;
+			config.Device.SerialNumber = device.SerialNumber.ToString();
+			config.Device.Organization = device.Organization;
+			config.Device.Type = device.Type;
+
+			gridView.DataSource = null;
+
+			deviceNode = new TreeNode();
+			deviceNode.Name = "Device";
+			deviceNode.Tag = device;
+			deviceNode.Text = device.ApplicationName + " " + device.PlatformName;
+
+			treeView.Nodes.Clear();
+			treeView.Nodes.Add(deviceNode);
+			treeView.Enabled = true;
+			treeView.Show();
+		}
+		/// <summary>
+		/// Expects AddDevice to have run first, since the folder node is hung under deviceNode.
+		/// </summary>
+		public void AddList(ListInfoResponse list)
+		{
+			TreeNode tn = new TreeNode();
+			tn.Name = list.Name;
+			tn.Text = list.Name;
+			if (list.Type == MCUListType.ErrorInfo)
+			{
+				tn.ForeColor = Color.Red;
+			}
+			else if (list.Type == MCUListType.DeviceInfo)
+			{
+			}
+			else
+			{
+				tn.ForeColor = Color.Blue;
+			}
+			
+			// BeginUpdate is balanced by the EndUpdate calls in AddParameter, either when a folder
+			// gets its first visible node or when an empty folder is removed.
+			treeView.BeginUpdate();
+
+			deviceNode.Nodes.Add(tn);
+			MCUFolder folder = new MCUFolder(list.Name, list.Offset, list.Type, list.FirstParameterIndex, list.LastParameterIndex);
+			config.Folders.Add(folder);
+
+			tn.Tag = folder;
+		}
+		/// <summary>
+		/// A parameter belongs to the first folder whose index range contains its offset; with no
+		/// such folder it is returned without being stored or shown.
+		/// </summary>
+		public MCUParameter AddParameter(ParameterInfoResponse info)
+		{
+			MCUParameter param = new MCUParameter(info.Name, info.Offset, info.Type, (int)info.DefaultValue, (int)info.MinValue, (int)info.MaxValue);
+
+			MCUFolder parent = null;
+			TreeNode treeParent = null;
+			foreach (TreeNode node in treeView.Nodes["Device"].Nodes)
+			{
+				if (node.Tag is MCUFolder && info.Offset >= ((MCUFolder)node.Tag).FirstParameterIndex
+					&& info.Offset <= ((MCUFolder)node.Tag).LastParameterIndex)
+				{
+					parent = (MCUFolder)node.Tag;
+					treeParent = node;
+					break;
+				}
+			}
+			if (parent != null)
+			{
+				int index = 0;
+				// A parameter read again at an offset already present replaces the old entry
+				// instead of adding a duplicate.
+				while (index < parent.Parameters.Count && parent.Parameters[index].Offset != info.Offset)
+				{
+					++index;
+				}
+				param.Value = (int)info.Value;
+				param.Folder = parent;
+				
+				if (index == parent.Parameters.Count)
+				{
+					parent.Parameters.Add(param);
+				}
+				else
+				{
+					parent.Parameters[index] = param;
+				}
+
+				if (param.ReadAccess <= userLevel)
+				{
+					// Error folders only show entries with a nonzero value, so each shown entry
+					// counts once toward ErrorCount.
+					if (parent.Type != MCUListType.ErrorInfo || info.Value != 0)
+					{
+						TreeNode tn = new TreeNode();
+						tn.Tag = param;
+						tn.Text = parent.Parameters[index].Name;
+						if (parent.Type == MCUListType.DeviceInfo || parent.Type == MCUListType.ErrorInfo)
+						{
+							if (parent.Type == MCUListType.ErrorInfo)
+							{
+								tn.ForeColor = Color.Red;
+								++errorCount;
+							}
+							tn.Text += ": " + param.ValueText;
+						}
+						else
+						{
+							// Only regular parameters go into the grid list; info and error
+							// entries are shown as text in the tree only.
+							parameterList.Add(param);
+							tn.ForeColor = Color.Blue;
+						}
+						treeParent.Nodes.Add(tn);
+						
+						// On a folder's first visible child the tree is redrawn and expanded so
+						// the new nodes become visible.
+						if (treeParent.Nodes.Count == 1)
+						{
+							treeView.EndUpdate();
+							deviceNode.Collapse();
+							deviceNode.Expand();
+							treeParent.ExpandAll();
+						}
+					}
+				}
+				// Reaching the folder's last index closes the folder; an empty folder node is
+				// dropped from the tree.
+				if (param.Offset >= parent.LastParameterIndex)
+				{
+					if (treeParent.Nodes.Count == 0)
+					{
+						treeParent.Remove();
+						treeView.EndUpdate();
+					}
+
+					// After the last folder of the device (by ListCount) the summary node is added
+					// and the grid is bound.
+					if (parent.FolderIndex + 1 >= ((DeviceResponse)treeView.Nodes["Device"].Tag).ListCount)
+					{
+						DeviceResponse response = deviceNode.Tag as DeviceResponse;
+						TreeNode tn = new TreeNode();
+						tn.Text = tn.Name = "Device Information";
+						tn.Nodes.Add("Type", "Type: " + response.Device);
+						tn.Nodes.Add("SerialNr", "Serial Number: " + response.SerialNumber.ToString());
+                        // A version text of "0102" shows as "102", since leading zeros are
+                        // trimmed.
+                        tn.Nodes.Add("Software Version", "Software Version: " + response.SoftwareVersion.ToString().Replace(".", "").TrimStart('0'));									
+						deviceNode.Nodes.Add(tn);
+						deviceNode.Collapse();
+						deviceNode.Expand();
+
+						gridShowParameters();
+					}
+				}
+			}
+			return param;
+		}
+		/// <summary>
+		/// Only the folder, name and value columns stay visible; every other bound property column
+		/// is hidden.
+		/// </summary>
+		private void gridShowParameters()
+		{
+			gridView.DataSource = parameterList;
+			foreach (DataGridViewColumn col in gridView.Columns)
+			{
+				switch (col.Name)
+				{
+					case "FolderName":
+						col.HeaderText = "Folder";
+						col.DefaultCellStyle.ForeColor = System.Drawing.Color.Blue;
+						col.Visible = true;
+						col.ReadOnly = true;
+						col.AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
+						break;
+					case "Name":
+						col.Visible = true;
+						col.ReadOnly = true;
+						col.AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
+						break;
+					case "Value":
+						col.Visible = true;
+						col.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+						break;
+					default:
+						col.Visible = false;
+						break;
+				}
+			}
+			gridView.RowHeadersVisible = false;
+			gridView.ColumnHeadersVisible = true;
+			gridView.MultiSelect = false;
+		}
+
+		public void TreeViewSelect(TreeNode node)
+		{
+			if (gridView.DataSource == null)
+				return;
+
+			if (treeView.SelectedNode != null && treeView.SelectedNode.Tag is MCUParameter)
+			{
+				for (int i = 0; i < parameterList.Count; ++i)
+				{
+					// Grid rows follow parameterList order, so the matching list index is also the
+					// row index.
+					if (parameterList[i].Offset == ((MCUParameter)treeView.SelectedNode.Tag).Offset)
+					{
+						if (gridView.CurrentCell != null)
+						{
+							gridView.CurrentCell.Selected = false;
+						}
+						gridView.Rows[i].Cells["Value"].Selected = true;
+						gridView.CurrentCell = gridView.Rows[i].Cells["Value"];
+						gridView.CurrentCell.Selected = true;
+						treeView.HideSelection = false;
+						break;
+					}
+				}
+			}
+			else
+			{
+				treeView.HideSelection = true;
+			}
+		}
+
+		public void EditCell(int row, int column)
+		{
+			if (row < 0)
+				return;
+
+			// A click outside the value column only moves the selection to that row's value cell.
+			if (column < 0 || gridView.Columns[column].Name != "Value")
+			{
+				gridView.CurrentCell.Selected = false;
+				gridView.Rows[row].Cells["Value"].Selected = true;
+				gridView.CurrentCell = gridView.SelectedCells[0];
+			}
+			else if (gridView.DataSource is List<MCUParameter> && column >= 0 && gridView.Rows[row].ErrorText == "")
+			{
+				List<MCUParameter> dataList = (List<MCUParameter>)gridView.DataSource;
+				MCUParameter data = dataList[row];
+
+				// FlashCode values and those above the user level are never edited here.
+				if (data.WriteAccess <= userLevel && data.ValueType != MCUParameterType.FlashCode)
+				{
+					DataGridViewCell cell = gridView.Rows[row].Cells[column];
+					if (data.ValueStrings != null)
+					{
+						// Parameters with a choice list are edited in the popup list, and only
+						// when the current value indexes into that list.
+						if ((int)cell.Value < data.ValueStrings.Length)
+						{
+							listBox1.Items.Clear();
+							listBox1.Items.AddRange(data.ValueStrings);
+							listBox1.SelectedIndex = (int)cell.Value;
+							listBox1.Tag = cell;
+
+							Rectangle cellScreenRect = gridView.RectangleToScreen(gridView.GetCellDisplayRectangle(cell.ColumnIndex, cell.RowIndex, true));
+							Rectangle listBoxRect = listBox1.Parent.RectangleToClient(cellScreenRect);
+
+							listBox1.Location = new Point(listBoxRect.X, listBoxRect.Y);
+							listBox1.Size = listBox1.PreferredSize;
+							listBox1.Enabled = true;
+							listBox1.Visible = true;
+						}
+					}
+					else if(gridView.EditMode == DataGridViewEditMode.EditProgrammatically)
+					{
+						gridView.BeginEdit(true);
+					}
+				}
+			}
+		}
+		/// <summary>
+		/// Only free numeric entries are checked here; choice-list values come from the popup and
+		/// cannot fall out of range.
+		/// </summary>
+		private void dataGridView1_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
+		{
+			DataGridViewCell cell = this.gridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
+			if (gridView.DataSource is List<MCUParameter> && cell.IsInEditMode)
+			{
+				List<MCUParameter> dataList = (List<MCUParameter>)gridView.DataSource;
+				MCUParameter data = dataList[e.RowIndex];
+
+				if (data.ValueStrings == null)
+				{
+					int newValue;
+					if (Int32.TryParse((string)cell.EditedFormattedValue, out newValue))
+					{
+						// Rejecting keeps the cell in edit mode until a value within
+						// MinValue..MaxValue is typed or the edit is escaped.
+						if (newValue < data.MinValue || newValue > data.MaxValue)
+						{
+							gridView.Rows[e.RowIndex].ErrorText = "Out of range";
+							e.Cancel = true;
+							parameterErrorMessage((string)cell.EditedFormattedValue, newValue, data);
+						}
+						else
+						{
+							gridView.Rows[e.RowIndex].ErrorText = null;
+						}
+					}
+					else
+					{
+						gridView.Rows[e.RowIndex].ErrorText = "Invalid format";
+						e.Cancel = true;
+						parameterErrorMessage((string)cell.EditedFormattedValue, data.MinValue, data);
+					}
+				}
+			}
+		}
+
+		private void dataGridView1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+		{
+			if (gridView.DataSource is List<MCUParameter> && e.ColumnIndex >= 0 && gridView.Rows[e.RowIndex].ErrorText == "")
+			{
+				List<MCUParameter> dataList = (List<MCUParameter>)gridView.DataSource;
+				MCUParameter data = dataList[e.RowIndex];
+				DataGridViewCell cell = gridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
+
+				if (gridView.Columns[e.ColumnIndex].Name == "FolderName")
+				{
+					// The folder name is printed white except on the folder's first parameter, so
+					// each folder appears named once.
+					if (data != data.Folder.Parameters[0])
+					{
+						cell.Style.ForeColor = Color.White;
+					}
+				}
+				else if (gridView.Columns[e.ColumnIndex].Name == "Value")
+				{
+					// The choice text is used as the format string, so the cell shows that text in
+					// place of the number.
+					if (data.ValueStrings != null && data.Value < data.ValueStrings.Length)
+						cell.Style.Format = data.ValueText;
+					else if (data.Unit != null)
+						cell.Style.Format = String.Format(@"### '{0}'", data.Unit);
+					else
+						cell.Style.Format = String.Format(@"");
+					if (data.GetState() == MCUParameter.State.Changed)
+					{
+						cell.Style.BackColor = Color.Yellow;
+					}
+					else
+					{
+						cell.Style.BackColor = data.WriteAccess > userLevel ? Color.LightSteelBlue : Color.Aquamarine;
+					}
+					((USBIBForm)form).EnableWriteButtons(true);
+				}
+			}
+		}
+
+		private void dataGridView1_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
+		{
+			gridView.Columns["Name"].DefaultCellStyle.BackColor = System.Drawing.Color.LightSteelBlue;
+			gridView.Columns["Value"].DefaultCellStyle.BackColor = System.Drawing.Color.LightSteelBlue;
+
+			foreach (DataGridViewRow row in gridView.Rows)
+			{
+				DataGridViewCell cell = row.Cells["Value"];
+				MCUParameter data = (MCUParameter)row.DataBoundItem;
+				// Choice-list cells are read-only so they open the popup list rather than the text
+				// editor.
+				if (data.WriteAccess > userLevel || data.ValueStrings != null)
+				{
+					cell.ReadOnly = true;
+				}
+			}
+			if (treeView.SelectedNode != null && treeView.SelectedNode.Parent != null && treeView.SelectedNode.Parent.Tag is MCUFolder)
+			{
+				// The selected tree node's index within its folder is used as the grid row, which
+				// matches only for the first folder.
+				int currRow = treeView.SelectedNode.Index;
+				if (gridView.CurrentCell != null)
+				{
+					gridView.CurrentCell.Selected = false;
+				}
+				gridView.Rows[currRow].Cells["Value"].Selected = true;
+				gridView.CurrentCell = gridView.SelectedCells[0];
+			}
+			((USBIBForm)form).EnableWriteButtons(true);
+		}
+		private void dataGridView1_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+		{
+			EditCell(e.RowIndex, e.ColumnIndex);
+		}
+
+		private void dataGridView1_CellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
+		{
+			gridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Style.BackColor = Color.White;
+		}
+
+		private void dataGridView1_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
+		{
+			TextBox tb;
+			tb = e.Control as TextBox;
+			if (tb != null)
+			{
+				// Non-digits are stripped from the starting text so the editor holds a plain
+				// number.
+				string txt = "";
+				foreach (char tmp in tb.Text)
+					if (Char.IsDigit(tmp))
+						txt += tmp;
+				tb.Text = txt;
+
+				// A handler is attached each time an editor shows; the text box may be reused, so
+				// handlers can accumulate.
+				tb.KeyPress += new KeyPressEventHandler(txtbox_KeyPress);
+			}
+		}
+		private void dataGridView1_KeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.KeyValue == 13)
+			{
+				EditCell(gridView.CurrentCell.RowIndex, gridView.CurrentCell.ColumnIndex);
+				e.Handled = true;
+			}
+		}
+		private void dataGridView1_CellClick(object sender, DataGridViewCellEventArgs e)
+		{
+		}
+		private void dataGridView1_SelectionChanged(object sender, EventArgs e)
+		{
+			if (treeView.Enabled == true && gridView.CurrentCell != null)
+			{
+				try
+				{
+					List<MCUParameter> dataList = gridView.DataSource as List<MCUParameter>;
+					MCUParameter data = dataList[gridView.CurrentCell.RowIndex];
+
+					TreeNode node = GetTreeViewParameterNode(data.Offset);
+
+					// When the folder is collapsed its node is selected, because a hidden child
+					// cannot be selected visibly.
+					if (node.Parent.IsExpanded)
+						treeView.SelectedNode = node;
+					else
+						treeView.SelectedNode = node.Parent;
+				}
+				catch
+				{}
+			}
+		}
+
+		private void dataGridView1_Resize(object sender, EventArgs e)
+		{
+			Resize();
+		}
+		public void Resize()
+		{
+			if (listBox1.Visible == true)
+			{
+				listBox1.Moved();
+			}
+		}
+		/// <summary>
+		/// Searches only regular parameter folders; returns null when no node has that offset.
+		/// </summary>
+		public TreeNode GetTreeViewParameterNode(uint parameterOffset)
+		{
+			foreach (TreeNode folderNode in treeView.Nodes["Device"].Nodes)
+			{
+				MCUFolder folder = folderNode.Tag as MCUFolder;
+				if (folder != null && (folder.Type == MCUListType.RegularParameterInfo
+						|| folder.Type == MCUListType.RegularPresetNotAllowed))
+				{
+					foreach (TreeNode paramNode in folderNode.Nodes)
+					{
+						MCUParameter param = paramNode.Tag as MCUParameter;
+						if (param != null && param.Offset == parameterOffset)
+							return paramNode;
+					}
+				}
+			}
+			return null;
+		}
+
+		private void txtbox_KeyPress(object sender, KeyPressEventArgs e)
+		{
+			DataGridViewCell cell = gridView.CurrentCell;
+			MCUParameter data = ((List<MCUParameter>)cell.DataGridView.DataSource)[cell.RowIndex];
+			if (e.KeyChar == 8)
+			{
+				e.Handled = false;	// backspace
+			}
+			else if(e.KeyChar == 27)
+			{
+				e.Handled = false;
+				gridView.Rows[cell.RowIndex].ErrorText = null;	// esc
+			}
+			else if (data.ValueType == MCUParameterType.Number && !Char.IsDigit(e.KeyChar))
+			{
+				e.Handled = true;	// don't allow non-digits
+			}
+		}
+
+		/// <summary>
+		/// Example values are the two legal values at the nearer end; with Min 0, Max 100 and Step
+		/// 5, a too-high entry suggests 95,100.
+		/// </summary>
+		private void parameterErrorMessage(string text, int value, MCUParameter param)
+		{
+			int value1, value2;
+			if(value < param.MinValue)
+			{
+				value1 = param.MinValue;
+				value2 = param.MinValue + param.Step;
+			}
+			else
+			{
+				value1 = param.MaxValue - param.Step;
+				value2 = param.MaxValue;
+			}
+
+			string errorLine = string.Format("{0} is not a legal value for this parameter.\r\nThe legal range is {1} to {2} {3}.\r\nExample values are {4},{5} {3}",
+						text, param.MinValue.ToString(), param.MaxValue.ToString(), param.Unit, value1.ToString(), value2.ToString());
+			MessageBox.Show(errorLine, "Parameter value out of range", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+		}
+	}
+}
