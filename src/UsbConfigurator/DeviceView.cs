@@ -459,11 +459,11 @@ namespace UsbConfigurator
 					cell.ReadOnly = true;
 				}
 			}
-			if (treeView.SelectedNode != null && treeView.SelectedNode.Parent != null && treeView.SelectedNode.Parent.Tag is MCUFolder)
+			// The grid row is the selected node's parameter in parameterList; info and error
+			// entries have no row.
+			int currRow = treeView.SelectedNode == null ? -1 : parameterList.IndexOf(treeView.SelectedNode.Tag as MCUParameter);
+			if (currRow >= 0)
 			{
-				// The selected tree node's index within its folder is used as the grid row, which
-				// matches only for the first folder.
-				int currRow = treeView.SelectedNode.Index;
 				if (gridView.CurrentCell != null)
 				{
 					gridView.CurrentCell.Selected = false;
@@ -555,7 +555,7 @@ namespace UsbConfigurator
 			foreach (TreeNode folderNode in treeView.Nodes["Device"].Nodes)
 			{
 				MCUFolder folder = folderNode.Tag as MCUFolder;
-				if (folder != null && (folder.Type == MCUListType.RegularParameterInfo
+				if (folder != null && (folder.Type == MCUListType.Regular
 						|| folder.Type == MCUListType.RegularPresetNotAllowed))
 				{
 					foreach (TreeNode paramNode in folderNode.Nodes)

@@ -420,7 +420,7 @@ namespace UsbHid
                     toolTip = parts[0];
                     if (parts.Length > 1) 
                     {
-                        this.valueStrings = parts[1].Split('|');
+                        this.valueStrings = parts[1].TrimEnd('}').Split('|');
                     }
                 }
             }

@@ -284,6 +284,8 @@ namespace UsbHid.Atmel
                 {
                     msgSend.TimeStampTransmitted = DateTime.Now;
                     WriteData(msgSend.dataOut);
+                    if (OnDataSend != null)
+                        OnDataSend(this, msgSend.Copy());
 
                     int size = 0;
                     int dataReceived = 0;
