@@ -139,6 +139,7 @@ public class FormTests : IDisposable
 		form.deviceView.EditCell(Row(form, "Mode"), form.deviceGridView.Columns["Value"].Index);
 		ListBox list = (ListBox)form.Controls.Find("listBox1", true)[0];
 		Assert.True(list.Visible);
+		Assert.True(list.ClientSize.Height >= list.ItemHeight * list.Items.Count);
 		list.SelectedIndex = 2;
 		typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });

@@ -120,6 +120,19 @@ namespace UsbConfigurator
             }
         }
 
+        /// <summary>
+        /// Fits all items, as the callers of PreferredSize expect; Mono's ListBox gives back the
+        /// size it was last given.
+        /// </summary>
+        public override Size GetPreferredSize(Size proposedSize)
+        {
+            int width = 0;
+            foreach (object item in Items)
+                width = Math.Max(width, TextRenderer.MeasureText(GetItemText(item), Font).Width);
+            Size border = Size - ClientSize;
+            return new Size(width + border.Width, ItemHeight * Items.Count + border.Height);
+        }
+
         private DataGridView gridView;
     }
 }
