@@ -19,6 +19,7 @@ public class DeviceTests
 		list.Add(0x046D, 0xC52B);
 		Assert.Equal(2, list.Count);
 		Assert.Equal("VID_20C7&PID_0042", list[1].Name);
+		Assert.Contains(new HidDevice("", 0x20C7, 0x0042), new HashSet<HidDevice>(list));
 
 		list.Remove(0x20C7, 0x0007);
 		Assert.Equal(new[] { "VID_20C7&PID_0042" }, list.ConvertAll(d => d.Name));

@@ -104,11 +104,25 @@ public class FormTests : IDisposable
 
 		DataGridView grid = form.deviceGridView;
 		Assert.Equal(new[] { "FolderName", "Name", "Value" }, grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.Name));
-		Assert.Equal(new[] { "Speed", "Mode", "Beep", "Dead zone", "Calibration", "Firmware code", "Button delay" },
+		Assert.Equal(new[] { "Speed", "Report rate", "Beep", "Dead zone", "Calibration", "Firmware code", "Button delay" },
 			grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Name"].Value));
 		Assert.True(grid.Rows[Row(form, "Calibration")].Cells["Value"].ReadOnly);
 		Assert.False(grid.Rows[Row(form, "Dead zone")].Cells["Value"].ReadOnly);
 		Assert.True(form.writeButton.Enabled);
+		Assert.Equal("250 Hz", grid.Rows[Row(form, "Report rate")].Cells["Value"].FormattedValue);
+
+		// A second Read while the first is under way reads the same lists and parameters again.
+		int replies = 0;
+		form.usbHid.OnDataReceived += delegate(object sender, DataPacket msg) { form.BeginInvoke(new Action(() => ++replies)); };
+		Click(form, "Read");
+		Click(form, "Read");
+		Pump(() => replies == 2 * 17);
+		device = form.deviceTreeView.Nodes["Device"];
+		Assert.Equal(new[] { "Device", "Errors", "Joystick", "Buttons", "Device Information" }, device.Nodes.Cast<TreeNode>().Select(n => n.Text));
+		Assert.Single(device.Nodes["Errors"].Nodes);
+		Assert.Equal(6, device.Nodes["Joystick"].Nodes.Count);
+		Assert.Contains("Errors: 1", form.statusLabel.Text);
+		Assert.Equal(7, form.deviceView.ParameterList.Count);
 
 		// Browse: a tree node selects its grid row, a grid row its tree node.
 		form.deviceTreeView.SelectedNode = device.Nodes["Buttons"].Nodes[0];
@@ -134,22 +148,32 @@ public class FormTests : IDisposable
 		Assert.Equal(MCUParameter.State.Changed, Parameter(form, "Dead zone").GetState());
 		form.deviceGridView.Refresh();
 		Assert.Equal(Color.Yellow, form.deviceGridView.Rows[Row(form, "Dead zone")].Cells["Value"].Style.BackColor);
+		EditNumber(form, "Speed", "0");
+		Assert.Equal("0 mm/s", form.deviceGridView.Rows[Row(form, "Speed")].Cells["Value"].FormattedValue);
 
 		// A choice is picked in the list shown over the cell.
-		form.deviceView.EditCell(Row(form, "Mode"), form.deviceGridView.Columns["Value"].Index);
+		form.deviceGridView.CurrentCell = form.deviceGridView.Rows[Row(form, "Report rate")].Cells["Value"];
+		form.deviceView.EditCell(Row(form, "Report rate"), form.deviceGridView.Columns["Value"].Index);
 		ListBox list = (ListBox)form.Controls.Find("listBox1", true)[0];
 		Assert.True(list.Visible);
 		Assert.True(list.ClientSize.Height >= list.ItemHeight * list.Items.Count);
 		list.SelectedIndex = 2;
 		typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
-		Assert.Equal("Fast", Parameter(form, "Mode").ValueText);
-		Assert.Equal(MCUParameter.State.Changed, Parameter(form, "Mode").GetState());
+		Assert.Equal("500 Hz", Parameter(form, "Report rate").ValueText);
+		Assert.Equal(MCUParameter.State.Changed, Parameter(form, "Report rate").GetState());
+		// A key closes the list without picking.
+		form.deviceView.EditCell(Row(form, "Report rate"), form.deviceGridView.Columns["Value"].Index);
+		list.SelectedIndex = 0;
+		typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { new KeyPressEventArgs((char)27) });
+		Assert.False(list.Visible);
+		Assert.Equal(2, form.deviceGridView.CurrentCell.Value);
+		Assert.Equal("500 Hz", Parameter(form, "Report rate").ValueText);
 
 		WriteAndWait(form);
 		Read(form, () => Click(form, "Restart"));
 		Assert.Equal(2, Parameter(form, "Dead zone").Value);
-		Assert.Equal(1, Parameter(form, "Mode").Value);
+		Assert.Equal(1, Parameter(form, "Report rate").Value);
 
 		EditNumber(form, "Dead zone", "7");
 		WriteAndWait(form);
@@ -170,6 +194,8 @@ public class FormTests : IDisposable
 		USBIBForm form = Open();
 		string file = Path.GetTempFileName();
 		form.SaveConfiguration(file);
+		form.SaveConfiguration(Path.Combine(file, "missing.xml"));
+		Assert.Contains("not saved", form.statusLabel.Text);
 		XmlDocument saved = new XmlDocument();
 		saved.Load(file);
 		saved.SelectSingleNode("//Parameter[Name='Speed']/Value").InnerText = "999";

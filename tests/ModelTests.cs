@@ -25,6 +25,10 @@ public class ModelTests
 		Assert.Equal("Mode", mode.Name);
 		Assert.Equal(new[] { "Slow", "Fast" }, mode.ValueStrings);
 
+		MCUParameter zone = new MCUParameter("Dead zone (mm);Movement ignored", 0, 1, 0, 0, 20);
+		Assert.Equal("Dead zone", zone.Name);
+		Assert.Equal("mm", zone.Unit);
+
 		Assert.Null(new MCUParameter("Level;{a|b|c}", 0, 1, 0, 1, 5).ValueStrings);
 		Assert.NotNull(new MCUParameter("Level;{a|b|c}", 0, 1, 0, 0, 5).ValueStrings);
 		Assert.Equal(new[] { "No", "Yes" }, new MCUParameter("Beep", 0, 3, 0, 0, 1).ValueStrings);

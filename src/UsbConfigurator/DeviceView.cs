@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 using UsbHid;
 using UsbHid.Atmel;
 
@@ -111,6 +112,10 @@ namespace UsbConfigurator
 		/// </summary>
 		public void AddList(ListInfoResponse list)
 		{
+			// A list read again keeps its folder; its parameters then replace their old entries.
+			if (config.Folders.Exists(delegate(MCUFolder f) { return f.FolderIndex == list.Offset; }))
+				return;
+
 			TreeNode tn = new TreeNode();
 			tn.Name = list.Name;
 			tn.Text = list.Name;
@@ -159,8 +164,8 @@ namespace UsbConfigurator
 			if (parent != null)
 			{
 				int index = 0;
-				// A parameter read again at an offset already present replaces the old entry
-				// instead of adding a duplicate.
+				// A parameter read again at an offset already present replaces the old entry,
+				// with its tree node and grid row, instead of adding a duplicate.
 				while (index < parent.Parameters.Count && parent.Parameters[index].Offset != info.Offset)
 				{
 					++index;
@@ -174,6 +179,17 @@ namespace UsbConfigurator
 				}
 				else
 				{
+					foreach (TreeNode node in treeParent.Nodes)
+					{
+						if (node.Tag == parent.Parameters[index])
+						{
+							if (parent.Type == MCUListType.ErrorInfo)
+								--errorCount;
+							node.Remove();
+							break;
+						}
+					}
+					parameterList.Remove(parent.Parameters[index]);
 					parent.Parameters[index] = param;
 				}
 
@@ -237,6 +253,7 @@ namespace UsbConfigurator
                         // A version text of "0102" shows as "102", since leading zeros are
                         // trimmed.
                         tn.Nodes.Add("Software Version", "Software Version: " + response.SoftwareVersion.ToString().Replace(".", "").TrimStart('0'));									
+						deviceNode.Nodes.RemoveByKey(tn.Name);
 						deviceNode.Nodes.Add(tn);
 						deviceNode.Collapse();
 						deviceNode.Expand();
@@ -422,12 +439,12 @@ namespace UsbConfigurator
 				}
 				else if (gridView.Columns[e.ColumnIndex].Name == "Value")
 				{
-					// The choice text is used as the format string, so the cell shows that text in
-					// place of the number.
+					// The choice text, each character escaped, is used as the format string, so the
+					// cell shows that text in place of the number.
 					if (data.ValueStrings != null && data.Value < data.ValueStrings.Length)
-						cell.Style.Format = data.ValueText;
+						cell.Style.Format = Regex.Replace(data.ValueText, ".", @"\$&");
 					else if (data.Unit != null)
-						cell.Style.Format = String.Format(@"### '{0}'", data.Unit);
+						cell.Style.Format = String.Format(@"0 '{0}'", data.Unit);
 					else
 						cell.Style.Format = String.Format(@"");
 					if (data.GetState() == MCUParameter.State.Changed)
@@ -497,8 +514,8 @@ namespace UsbConfigurator
 						txt += tmp;
 				tb.Text = txt;
 
-				// A handler is attached each time an editor shows; the text box may be reused, so
-				// handlers can accumulate.
+				// The grid may reuse its text box, so the handler is taken off before it is attached.
+				tb.KeyPress -= new KeyPressEventHandler(txtbox_KeyPress);
 				tb.KeyPress += new KeyPressEventHandler(txtbox_KeyPress);
 			}
 		}

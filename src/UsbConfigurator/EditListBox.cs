@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Text.RegularExpressions;
 using UsbHid;
 
 namespace UsbConfigurator
 {
     /// <summary>
     /// List box shown over a grid cell to pick a value by index. Enabled drives it: enabling shows
-    /// it and locks the grid, disabling writes the choice back and hides it.
+    /// it and locks the grid, disabling puts the parameter's value back into the cell and hides it.
     /// </summary>
     class EditListBox : ListBox
     {
@@ -33,7 +34,7 @@ namespace UsbConfigurator
 
         /// <summary>
         /// A value is kept on leave only when Tag holds an MCUParameter. The disable that follows
-        /// also copies SelectedIndex into the grid's current cell.
+        /// shows the parameter's value in the grid's current cell.
         /// </summary>
         private void listBox1_Leave(object sender, EventArgs e)
         {
@@ -60,9 +61,9 @@ namespace UsbConfigurator
                 {
                     param.Value = SelectedIndex;
                     cell.Value = SelectedIndex;
-                    // The value text is used as the cell's format string, so the cell shows the
-                    // name in place of the bare number.
-                    cell.Style.Format = param.ValueText;
+                    // The value text, each character escaped, is used as the cell's format string,
+                    // so the cell shows the name in place of the bare number.
+                    cell.Style.Format = Regex.Replace(param.ValueText, ".", @"\$&");
                 }
                 cell.Selected = false;
                 Enabled = false;
@@ -94,7 +95,7 @@ namespace UsbConfigurator
             {
                 gridView.Enabled = true;
                 Select(); // force value into cell
-                gridView.CurrentCell.Value = SelectedIndex;
+                gridView.CurrentCell.Value = ((List<MCUParameter>)gridView.DataSource)[gridView.CurrentCell.RowIndex].Value;
                 gridView.Update();
                 Hide();
             }

@@ -246,7 +246,15 @@ namespace UsbConfigurator
 		internal void SaveConfiguration(string fileName)
 		{
 			deviceView.Configuration.Device.TimeLastUpdate = DateTime.Now;
-			deviceView.Configuration.Save(fileName);
+			try
+			{
+				deviceView.Configuration.Save(fileName);
+			}
+			catch (Exception e)
+			{
+				lastError = fileName + " not saved: " + e.Message;
+				UpdateStatus();
+			}
 		}
 
 		/// <summary>

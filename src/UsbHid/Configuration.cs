@@ -441,9 +441,9 @@ namespace UsbHid
             }
             else
             {
-                // The unit comes from the full argument when there is exactly one '(': "Speed
+                // The unit comes from the name before any ';' when it has exactly one '(': "Speed
                 // (mm/s)" gives name "Speed" and unit "mm/s".
-                parts = name.Split('(');
+                parts = this.name.Split('(');
                 if (parts.Length == 2)
                 {
                     this.name = parts[0].Trim(); 

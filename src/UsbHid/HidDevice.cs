@@ -74,7 +74,7 @@ namespace UsbHid
 
 		public override int GetHashCode()
 		{
-			return name.GetHashCode();
+			return (int)(vid << 16 ^ pid);
 		}
 	}
 }

@@ -48,14 +48,16 @@ namespace Extension.XMLSerialiser
         private static object LoadXML(string fileName, Type dataType)
         {
             XmlSerializer serializer = new XmlSerializer(dataType);
-            XmlTextReader textReader = new XmlTextReader(fileName);
-            // Stops the reader resolving external entities or a DTD named in the file.
-            textReader.XmlResolver = null;
-            XmlReader rxml = XmlReader.Create(textReader, new XmlReaderSettings());
-            object o = (object)serializer.Deserialize(rxml);
-            rxml.Close();
+            using (XmlTextReader textReader = new XmlTextReader(fileName))
+            {
+                // Stops the reader resolving external entities or a DTD named in the file.
+                textReader.XmlResolver = null;
+                XmlReader rxml = XmlReader.Create(textReader, new XmlReaderSettings());
+                object o = (object)serializer.Deserialize(rxml);
+                rxml.Close();
 
-            return o;
+                return o;
+            }
         }
 
         private static object LoadBinary(string fileName, Type dataType)
@@ -64,7 +66,7 @@ namespace Extension.XMLSerialiser
         }
 
         /// <summary>
-        /// Errors while writing are swallowed, so the caller gets no sign that the save failed.
+        /// Errors while writing reach the caller.
         /// </summary>
         public void Save(string fileName, Type dataType)
         {
@@ -72,32 +74,28 @@ namespace Extension.XMLSerialiser
                 throw new Exception("fileName not set");
 
 
-            try
+            switch (FileType)  //based on load type use, determine function
             {
-                switch (FileType)  //based on load type use, determine function
-                {
-                    case FileTypes.XML:
-                        SaveXML(fileName, dataType);
-                        break;
+                case FileTypes.XML:
+                    SaveXML(fileName, dataType);
+                    break;
 
-                    case FileTypes.BINARY:
-                        SaveBinary(fileName, dataType);
-                        break;
-                }
-            }
-            catch (Exception)
-            {
+                case FileTypes.BINARY:
+                    SaveBinary(fileName, dataType);
+                    break;
             }
         }
 
         private void SaveXML(string fileName, Type dataType)
         {
             XmlSerializer serializer = new XmlSerializer(dataType);
-            System.IO.TextWriter writer = new System.IO.StreamWriter(fileName, false);
-            // The object itself is written, so dataType must be this object's type or a base of
-            // it.
-            serializer.Serialize(writer, this);
-            writer.Close();
+            using (System.IO.TextWriter writer = new System.IO.StreamWriter(fileName, false))
+            {
+                // The object itself is written, so dataType must be this object's type or a base
+                // of it.
+                serializer.Serialize(writer, this);
+                writer.Close();
+            }
         }
 
         private void SaveBinary(string fileName, Type dataType)

@@ -96,11 +96,13 @@ namespace UsbHid.Atmel
         public void CloseDevice()
         {
             // Aborting the thread drops any packet in the middle of its exchange as well as
-            // everything queued.
+            // everything queued. It is waited for, so that a device found again gets a new one.
             if ((sendThread != null) && (sendThread.IsAlive == true))
             {
                 sendThread.Abort();
-                sendQueue.Clear();
+                sendThread.Join();
+                lock (sendQueue)
+                    sendQueue.Clear();
             }
             else
                 sendThread = null;
