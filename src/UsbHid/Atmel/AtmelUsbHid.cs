@@ -9,7 +9,7 @@ namespace UsbHid.Atmel
 {
     public class AtmelUsbHid
     {
-        #region Contants and Private Data
+        #region Constants and Private Data
 
         // Timeout values for the various commands
         private const int ReadParameterTimeout = 500;
@@ -71,7 +71,7 @@ namespace UsbHid.Atmel
             if ((nack & 0x80) == 0)
                 return UsbHidError.HIDGIO_ERROR_NONE; //No Error Returned
 
-            return (Atmel.UsbHidError)(byte)(nack & 0x7F);
+            return (UsbHidError)(nack & 0x7F);
         }
 
         //Comunications
@@ -172,7 +172,7 @@ namespace UsbHid.Atmel
 
         public bool ReadParameter(UInt32 offset)
         {
-            byte[] buffer = { 0x21, (byte)offset };
+            byte[] buffer = { (byte)UsbHidCommand.ReadParameter, (byte)offset };
             return Send(buffer, ReadParameterTimeout);
         }
 
@@ -180,13 +180,13 @@ namespace UsbHid.Atmel
         {
             // Value goes out as 2 bytes, low byte first, after a length byte of 2; the offset and
             // the value are cut to 8 and 16 bits.
-            byte[] buffer = {0x22,(byte)offset,(byte)2, (byte)value, (byte)(value >> 8)};
+            byte[] buffer = {(byte)UsbHidCommand.WriteParameter,(byte)offset,(byte)2, (byte)value, (byte)(value >> 8)};
             return Send(buffer, WriteParameterTimeout);
         }
 
         public bool GetParameterInfo(UInt32 offset)
         {
-            byte[] buffer = {0x20, (byte)offset};
+            byte[] buffer = {(byte)UsbHidCommand.GetParameterInfo, (byte)offset};
             return Send(buffer, ReadParameterTimeout);
         }
 
@@ -199,20 +199,20 @@ namespace UsbHid.Atmel
 
         public bool ResetDevice()
         {
-            byte[] buffer = {0x80, 0x01};
+            byte[] buffer = {(byte)UsbHidCommand.RestartDevice, 0x01};
             // No reply is waited for, since the timeout is 0.
             return Send(buffer, 0);
         }
 
         public bool GetListInfo(UInt32 offset)
         {
-            byte[] buffer = {0x10, (byte)offset};
+            byte[] buffer = {(byte)UsbHidCommand.GetListInfo, (byte)offset};
             return Send(buffer, ReadParameterTimeout);
         }
 
         public bool StoreList(UInt32 offset)
         {
-            byte[] buffer = { 0x11, (byte)offset };
+            byte[] buffer = { (byte)UsbHidCommand.StoreList, (byte)offset };
             return Send(buffer, StoreListTimeout);
         }
 
@@ -338,7 +338,7 @@ namespace UsbHid.Atmel
                     }
 
 
-                    if ((OnDataReceived!=null) && (OnDataReceived!=null))
+                    if (OnDataReceived!=null)
                         OnDataReceived(this, msgSend.Copy());
 
                     // The packet stays at the head of the queue until its exchange ends, so Send
