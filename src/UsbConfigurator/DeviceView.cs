@@ -18,11 +18,11 @@ namespace UsbConfigurator
 		private TreeView treeView;
 		private DataGridView gridView;
 		private EditListBox listBox1;
-		private UsbHid.MCUConfig config;
+		private MCUConfig config;
 		private int errorCount;
 		private TreeNode deviceNode;
 		MCUParameterUserLevel userLevel;
-        List<UsbHid.MCUParameter> parameterList = new List<UsbHid.MCUParameter>();
+        List<MCUParameter> parameterList = new List<MCUParameter>();
 		USBIBForm form;
 
 		public DeviceView(USBIBForm myForm)
@@ -252,7 +252,7 @@ namespace UsbConfigurator
 						tn.Nodes.Add("SerialNr", "Serial Number: " + response.SerialNumber.ToString());
                         // A version text of "0102" shows as "102", since leading zeros are
                         // trimmed.
-                        tn.Nodes.Add("Software Version", "Software Version: " + response.SoftwareVersion.ToString().Replace(".", "").TrimStart('0'));									
+                        tn.Nodes.Add("Software Version", "Software Version: " + response.SoftwareVersion.Replace(".", "").TrimStart('0'));									
 						deviceNode.Nodes.RemoveByKey(tn.Name);
 						deviceNode.Nodes.Add(tn);
 						deviceNode.Collapse();
@@ -446,7 +446,7 @@ namespace UsbConfigurator
 					else if (data.Unit != null)
 						cell.Style.Format = String.Format(@"0 '{0}'", data.Unit);
 					else
-						cell.Style.Format = String.Format(@"");
+						cell.Style.Format = "";
 					if (data.GetState() == MCUParameter.State.Changed)
 					{
 						cell.Style.BackColor = Color.Yellow;
@@ -455,7 +455,7 @@ namespace UsbConfigurator
 					{
 						cell.Style.BackColor = data.WriteAccess > userLevel ? Color.LightSteelBlue : Color.Aquamarine;
 					}
-					((USBIBForm)form).EnableWriteButtons(true);
+					form.EnableWriteButtons(true);
 				}
 			}
 		}
@@ -488,7 +488,7 @@ namespace UsbConfigurator
 				gridView.Rows[currRow].Cells["Value"].Selected = true;
 				gridView.CurrentCell = gridView.SelectedCells[0];
 			}
-			((USBIBForm)form).EnableWriteButtons(true);
+			form.EnableWriteButtons(true);
 		}
 		private void dataGridView1_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
 		{
@@ -502,8 +502,7 @@ namespace UsbConfigurator
 
 		private void dataGridView1_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
 		{
-			TextBox tb;
-			tb = e.Control as TextBox;
+			TextBox tb = e.Control as TextBox;
 			if (tb != null)
 			{
 				// Non-digits are stripped from the starting text so the editor holds a plain

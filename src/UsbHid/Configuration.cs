@@ -128,10 +128,9 @@ namespace UsbHid
         /// </summary>
         public MCUParameter FindParameter(string name)
         {
-            MCUParameter p = parameters.Find(delegate(MCUParameter dp) { 
+            return parameters.Find(delegate(MCUParameter dp) { 
                 return name == dp.Name;
             });
-            return p;
         }
 
         public MCUFolder()

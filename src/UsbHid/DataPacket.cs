@@ -26,7 +26,6 @@ namespace UsbHid
 			tmp.TimeStampReceived = TimeStampReceived;
 			tmp.TimeStampTransmitted = TimeStampTransmitted;
 			tmp.TimeStampQueued = TimeStampQueued;
-			tmp.TimeStampQueued = TimeStampQueued;
 			tmp.ResponseTimeout = ResponseTimeout;
 
 			if (dataIn != null)

@@ -53,7 +53,7 @@ namespace Extension.XMLSerialiser
                 // Stops the reader resolving external entities or a DTD named in the file.
                 textReader.XmlResolver = null;
                 XmlReader rxml = XmlReader.Create(textReader, new XmlReaderSettings());
-                object o = (object)serializer.Deserialize(rxml);
+                object o = serializer.Deserialize(rxml);
                 rxml.Close();
 
                 return o;

@@ -209,8 +209,8 @@ namespace UsbHid.Atmel
             softwareVersion = string.Format("{0}{1}", (softwareVersionI / 256).ToString("D2"), (softwareVersionI % 256).ToString("D2"));
 			hardwareVersion = string.Format("{0}{1}", (hardwareVersionI / 256).ToString("D2"), (hardwareVersionI % 256).ToString("D2"));
 
-			listCount = (UInt16) this.data[12];
-			parameterCount = (UInt16) this.data[13];
+			listCount = this.data[12];
+			parameterCount = this.data[13];
 
 			// Text without a ';' leaves both names empty.
 			try
@@ -226,12 +226,12 @@ namespace UsbHid.Atmel
 
 		public string Organization
 		{
-			get { return string.Format("{0}", organization.ToString("X4")); }
+			get { return organization.ToString("X4"); }
 		}
 
 		public string Type
 		{
-			get { return string.Format("{0}", type.ToString("X4")); }
+			get { return type.ToString("X4"); }
 		}
 
 		public string Device
