@@ -229,7 +229,7 @@ public class FormTests : IDisposable
 		DEV_BROADCAST_DEVICEINTERFACE device = new DEV_BROADCAST_DEVICEINTERFACE();
 		device.dbcc_size = Marshal.SizeOf(typeof(DEV_BROADCAST_DEVICEINTERFACE));
 		device.dbcc_devicetype = (int)DBT_DEVTYPE.DEVICEINTERFACE;
-		device.dbcp_name = @"\\?\HID#VID_20C7&PID_0007&MI_01#7&2b3c4d5e&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+		device.dbcc_name = @"\\?\HID#VID_20C7&PID_0007&MI_01#7&2b3c4d5e&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
 		IntPtr lParam = Marshal.AllocHGlobal(device.dbcc_size);
 		Marshal.StructureToPtr(device, lParam, false);
 		object[] args = { Message.Create(form.Handle, 0x0219, (IntPtr)dbtEvent, lParam) };

@@ -293,7 +293,7 @@ namespace UsbConfigurator
 				{
 					DEV_BROADCAST_DEVICEINTERFACE di = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
 					// As in HidDeviceList.Load, interface 01 stands for the device.
-					Match match = Regex.Match(di.dbcp_name, @"VID_(?<vid>[0-9a-fA-F]+)&PID_(?<pid>[0-9a-fA-F]+)&MI_01", RegexOptions.IgnoreCase);
+					Match match = Regex.Match(di.dbcc_name, @"VID_(?<vid>[0-9a-fA-F]+)&PID_(?<pid>[0-9a-fA-F]+)&MI_01", RegexOptions.IgnoreCase);
 					if (match.Success)
 						DeviceChanged(m.WParam.ToInt32() == (int)DBT_EVENT.DEVICEARRIVAL,
 							UInt32.Parse(match.Groups["vid"].Value, System.Globalization.NumberStyles.HexNumber),

@@ -62,7 +62,7 @@ namespace UsbHid.Atmel
         public int dbcc_reserved;
         private Guid dbcc_classguid;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-        public string dbcp_name;
+        public string dbcc_name;
     }
 
     public struct DEV_BROADCAST_HANDLE
