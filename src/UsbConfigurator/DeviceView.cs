@@ -520,7 +520,7 @@ namespace UsbConfigurator
 		}
 		private void dataGridView1_KeyDown(object sender, KeyEventArgs e)
 		{
-			if (e.KeyValue == 13)
+			if (e.KeyCode == Keys.Enter)
 			{
 				EditCell(gridView.CurrentCell.RowIndex, gridView.CurrentCell.ColumnIndex);
 				e.Handled = true;
@@ -589,11 +589,11 @@ namespace UsbConfigurator
 		{
 			DataGridViewCell cell = gridView.CurrentCell;
 			MCUParameter data = ((List<MCUParameter>)cell.DataGridView.DataSource)[cell.RowIndex];
-			if (e.KeyChar == 8)
+			if (e.KeyChar == (char)Keys.Back)
 			{
 				e.Handled = false;	// backspace
 			}
-			else if(e.KeyChar == 27)
+			else if(e.KeyChar == (char)Keys.Escape)
 			{
 				e.Handled = false;
 				gridView.Rows[cell.RowIndex].ErrorText = null;	// esc
