@@ -17,7 +17,7 @@ namespace UsbConfigurator
 	{
 		private TreeView treeView;
 		private DataGridView gridView;
-		private EditListBox listBox1;
+		private EditListBox editListBox;
 		private MCUConfig config;
 		private int errorCount;
 		private TreeNode deviceNode;
@@ -34,18 +34,18 @@ namespace UsbConfigurator
                 // an empty array and the constructor throws "Invalid controls".
                 treeView = (TreeView)form.Controls.Find("deviceTreeView", true)[0];
                 gridView = (DataGridView)form.Controls.Find("deviceGridView", true)[0];
-                listBox1 = new EditListBox(form, gridView);
+                editListBox = new EditListBox(form, gridView);
 
-                gridView.CellBeginEdit += new DataGridViewCellCancelEventHandler(dataGridView1_CellBeginEdit);
-                gridView.CellDoubleClick += new DataGridViewCellEventHandler(dataGridView1_CellDoubleClick);
-                gridView.CellFormatting += new DataGridViewCellFormattingEventHandler(dataGridView1_CellFormatting);
-                gridView.CellValidating += new DataGridViewCellValidatingEventHandler(dataGridView1_CellValidating);
-                gridView.CellClick += new DataGridViewCellEventHandler(dataGridView1_CellClick);
-                gridView.EditingControlShowing += new DataGridViewEditingControlShowingEventHandler(dataGridView1_EditingControlShowing);
-                gridView.KeyDown += new KeyEventHandler(dataGridView1_KeyDown);
-                gridView.DataBindingComplete += new DataGridViewBindingCompleteEventHandler(dataGridView1_DataBindingComplete);
-                gridView.Resize += new EventHandler(dataGridView1_Resize);
-                gridView.SelectionChanged += new EventHandler(dataGridView1_SelectionChanged);
+                gridView.CellBeginEdit += new DataGridViewCellCancelEventHandler(gridView_CellBeginEdit);
+                gridView.CellDoubleClick += new DataGridViewCellEventHandler(gridView_CellDoubleClick);
+                gridView.CellFormatting += new DataGridViewCellFormattingEventHandler(gridView_CellFormatting);
+                gridView.CellValidating += new DataGridViewCellValidatingEventHandler(gridView_CellValidating);
+                gridView.CellClick += new DataGridViewCellEventHandler(gridView_CellClick);
+                gridView.EditingControlShowing += new DataGridViewEditingControlShowingEventHandler(gridView_EditingControlShowing);
+                gridView.KeyDown += new KeyEventHandler(gridView_KeyDown);
+                gridView.DataBindingComplete += new DataGridViewBindingCompleteEventHandler(gridView_DataBindingComplete);
+                gridView.Resize += new EventHandler(gridView_Resize);
+                gridView.SelectionChanged += new EventHandler(gridView_SelectionChanged);
             }
             catch
             {
@@ -359,18 +359,18 @@ namespace UsbConfigurator
 						// when the current value indexes into that list.
 						if ((int)cell.Value < data.ValueStrings.Length)
 						{
-							listBox1.Items.Clear();
-							listBox1.Items.AddRange(data.ValueStrings);
-							listBox1.SelectedIndex = (int)cell.Value;
-							listBox1.Tag = cell;
+							editListBox.Items.Clear();
+							editListBox.Items.AddRange(data.ValueStrings);
+							editListBox.SelectedIndex = (int)cell.Value;
+							editListBox.Tag = cell;
 
 							Rectangle cellScreenRect = gridView.RectangleToScreen(gridView.GetCellDisplayRectangle(cell.ColumnIndex, cell.RowIndex, true));
-							Rectangle listBoxRect = listBox1.Parent.RectangleToClient(cellScreenRect);
+							Rectangle listBoxRect = editListBox.Parent.RectangleToClient(cellScreenRect);
 
-							listBox1.Location = new Point(listBoxRect.X, listBoxRect.Y);
-							listBox1.Size = listBox1.PreferredSize;
-							listBox1.Enabled = true;
-							listBox1.Visible = true;
+							editListBox.Location = new Point(listBoxRect.X, listBoxRect.Y);
+							editListBox.Size = editListBox.PreferredSize;
+							editListBox.Enabled = true;
+							editListBox.Visible = true;
 						}
 					}
 					else if(gridView.EditMode == DataGridViewEditMode.EditProgrammatically)
@@ -384,7 +384,7 @@ namespace UsbConfigurator
 		/// Only free numeric entries are checked here; choice-list values come from the popup and
 		/// cannot fall out of range.
 		/// </summary>
-		private void dataGridView1_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
+		private void gridView_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
 		{
 			DataGridViewCell cell = this.gridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
 			if (gridView.DataSource is List<MCUParameter> && cell.IsInEditMode)
@@ -420,7 +420,7 @@ namespace UsbConfigurator
 			}
 		}
 
-		private void dataGridView1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+		private void gridView_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
 		{
 			if (gridView.DataSource is List<MCUParameter> && e.ColumnIndex >= 0 && gridView.Rows[e.RowIndex].ErrorText == "")
 			{
@@ -460,7 +460,7 @@ namespace UsbConfigurator
 			}
 		}
 
-		private void dataGridView1_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
+		private void gridView_DataBindingComplete(object sender, DataGridViewBindingCompleteEventArgs e)
 		{
 			gridView.Columns["Name"].DefaultCellStyle.BackColor = System.Drawing.Color.LightSteelBlue;
 			gridView.Columns["Value"].DefaultCellStyle.BackColor = System.Drawing.Color.LightSteelBlue;
@@ -490,17 +490,17 @@ namespace UsbConfigurator
 			}
 			form.EnableWriteButtons(true);
 		}
-		private void dataGridView1_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+		private void gridView_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
 		{
 			EditCell(e.RowIndex, e.ColumnIndex);
 		}
 
-		private void dataGridView1_CellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
+		private void gridView_CellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
 		{
 			gridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Style.BackColor = Color.White;
 		}
 
-		private void dataGridView1_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
+		private void gridView_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
 		{
 			TextBox tb = e.Control as TextBox;
 			if (tb != null)
@@ -518,7 +518,7 @@ namespace UsbConfigurator
 				tb.KeyPress += new KeyPressEventHandler(txtbox_KeyPress);
 			}
 		}
-		private void dataGridView1_KeyDown(object sender, KeyEventArgs e)
+		private void gridView_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.KeyCode == Keys.Enter)
 			{
@@ -526,10 +526,10 @@ namespace UsbConfigurator
 				e.Handled = true;
 			}
 		}
-		private void dataGridView1_CellClick(object sender, DataGridViewCellEventArgs e)
+		private void gridView_CellClick(object sender, DataGridViewCellEventArgs e)
 		{
 		}
-		private void dataGridView1_SelectionChanged(object sender, EventArgs e)
+		private void gridView_SelectionChanged(object sender, EventArgs e)
 		{
 			if (treeView.Enabled == true && gridView.CurrentCell != null)
 			{
@@ -552,15 +552,15 @@ namespace UsbConfigurator
 			}
 		}
 
-		private void dataGridView1_Resize(object sender, EventArgs e)
+		private void gridView_Resize(object sender, EventArgs e)
 		{
 			Resize();
 		}
 		public void Resize()
 		{
-			if (listBox1.Visible == true)
+			if (editListBox.Visible == true)
 			{
-				listBox1.Moved();
+				editListBox.Moved();
 			}
 		}
 		/// <summary>
