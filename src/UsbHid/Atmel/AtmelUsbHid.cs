@@ -74,7 +74,7 @@ namespace UsbHid.Atmel
             return (UsbHidError)(nack & 0x7F);
         }
 
-        //Comunications
+        //Communications
         public bool FindHidDevice(UInt32 VendorID, UInt32 ProductID)
         {
             bool result = findHidDevice(VendorID, ProductID);

@@ -317,7 +317,7 @@ namespace UsbHid.Atmel
 			if (vid == HidDevice.TALDAVEXVendorId)
 			{
 				string token = string.Format(@"VID_{0}&PID_{1}", vid.ToString("X4"), pid.ToString("X4"));
-				string name = token;
+				string name;
 
 				// Unknown product IDs keep the "VID_xxxx&PID_xxxx" token as their name.
 				if (TaldavexDevices.TryGetValue(token, out name) == false)
@@ -332,7 +332,7 @@ namespace UsbHid.Atmel
 			if (vid == HidDevice.TALDAVEXVendorId)
 			{
 				string token = string.Format(@"VID_{0}&PID_{1}", vid.ToString("X4"), pid.ToString("X4"));
-				string name = token;
+				string name;
 				TaldavexDevices.TryGetValue(token, out name);
 				HidDevice hid = new HidDevice(name, vid, pid);
 				Remove(hid);
